@@ -1,9 +1,5 @@
 using MQTTnet;
 using MQTTnet.Adapter;
-using MQTTnet.Client;
-using MQTTnet.Client.Connecting;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Options;
 using MQTTnet.Exceptions;
 using MQTTnet.Packets;
 using MqttNetWrapper.Managers;
@@ -14,7 +10,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -630,7 +625,7 @@ namespace MqttNetWrapper {
       var message = new MqttApplicationMessageBuilder()
         .WithTopic(topic)
         .WithPayload(payload)
-        .WithExactlyOnceQoS()
+        .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.ExactlyOnce)
         .Build();
       try {
         await Client.PublishAsync(message, CancellationToken.None);
@@ -670,7 +665,7 @@ namespace MqttNetWrapper {
       IsRunning = true;
       try {
         // Create a new MQTT client.
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         this.Client = factory.CreateMqttClient();
 
         // Use builder classes where possible in this project.
@@ -681,25 +676,25 @@ namespace MqttNetWrapper {
         .WithCleanSession(true)
         .Build();
 
-        Client.UseConnectedHandler(e => {
+        Client.ConnectedAsync += async e => {
           Console.WriteLine("### " + ClientID + " HAS CONNECTED WITH SERVER ###");
           IsConnected = true;
-         });
+         };
 
-        Client.UseDisconnectedHandler(e => {
+        Client.DisconnectedAsync += async e => {
           Console.WriteLine("### " + ClientID + " HAS DISCONNECTED FROM SERVER ###");
           IsConnected = false;
-        });
+        };
 
         // Runs on MQTTnet's receive path. Handlers should be quick and should not assume they run
         // on the caller's thread.
-        Client.UseApplicationMessageReceivedHandler(e =>{
+        Client.ApplicationMessageReceivedAsync += async e =>{
           InvokeActions(e.ApplicationMessage?.Topic, 
-            Encoding.UTF8.GetString(e.ApplicationMessage?.Payload));
-        });
+            e.ApplicationMessage?.ConvertPayloadToString());
+        };
 
         // Connect 
-        MqttClientAuthenticateResult connectResult = this.Client.ConnectAsync(options, CancellationToken.None).Result;
+        MqttClientConnectResult connectResult = this.Client.ConnectAsync(options, CancellationToken.None).Result;
 
         // Gives the connected handler time to set IsConnected before the loop starts.
         Thread.Sleep(5000);

@@ -17,7 +17,7 @@ namespace MqttNetWrapper
     public class WrapperBroker
     {
         string ServerPort;
-        IMqttServer MqttServer;
+        MqttServer MqttServer;
         Thread WorkThread;
         Codebook codebook;
         bool RunningState = false;
@@ -73,10 +73,13 @@ namespace MqttNetWrapper
                 var optionsBuilder = new MqttServerOptionsBuilder()
                     .WithDefaultEndpoint()
                     .WithDefaultEndpointPort(port)
-                                .WithSubscriptionInterceptor(c =>
+                                .WithDefaultEndpointBoundIPV6Address(IPAddress.None);
+                var mqttFactory = new MqttServerFactory();
+                MqttServer = mqttFactory.CreateMqttServer(optionsBuilder.Build());
+                MqttServer.InterceptingSubscriptionAsync += async c =>
                                 {
-                                    c.AcceptSubscription = true;
-                                    if (c.AcceptSubscription)
+                                    c.ProcessSubscription = true;
+                                    if (c.ProcessSubscription)
                                     {
                                         Debug.WriteLine($"Server New subscription: ClientId = {c.ClientId}, TopicFilter = {c.TopicFilter}");
                                     }
@@ -84,14 +87,14 @@ namespace MqttNetWrapper
                                     {
                                         Debug.WriteLine($"Server Subscription failed for clientId = {c.ClientId}, TopicFilter = {c.TopicFilter}");
                                     }
-                                })
-                                .WithApplicationMessageInterceptor(c =>
+                                };
+                MqttServer.InterceptingPublishAsync += async c =>
                                 {
-                                    c.AcceptPublish = true;
-                                    string Message = c.ApplicationMessage?.Payload == null ? null : Encoding.UTF8.GetString(c.ApplicationMessage?.Payload);
+                                    c.ProcessPublish = true;
+                                    string Message = c.ApplicationMessage?.Payload == null ? null : c.ApplicationMessage?.ConvertPayloadToString();
                                     Debug.WriteLine($"Server Message: ClientId = {c.ClientId}, Topic = {c.ApplicationMessage?.Topic}, Payload = {Message}, QoS = {c.ApplicationMessage?.QualityOfServiceLevel}, Retain-Flag = {c.ApplicationMessage?.Retain}");
-                                })
-                                .WithConnectionValidator(c =>
+                                };
+                MqttServer.ValidatingConnectionAsync += async c =>
                                 {
                                     // The password is split on the check code marker:
                                     // "info<marker>code" gives info and code, a plain password is
@@ -122,7 +125,7 @@ namespace MqttNetWrapper
                                     {
                                         // Credentials are checked before the check code, but both
                                         // must pass for a callback-enabled broker.
-                                        if (!CheckUserNameAndPassword(c.Username,additionalInfo))
+                                        if (!CheckUserNameAndPassword(c.UserName,additionalInfo))
                                         {
                                             c.ReasonCode = MQTTnet.Protocol.MqttConnectReasonCode.BadUserNameOrPassword;
                                             return;
@@ -135,12 +138,9 @@ namespace MqttNetWrapper
                                     }
 
                                     c.ReasonCode = MQTTnet.Protocol.MqttConnectReasonCode.Success;
-                                    Debug.WriteLine($"Server New connection: ClientId = {c.ClientId}, Endpoint = {c.Endpoint}, Username = {c.Username}, CleanSession = {c.CleanSession}");
-                                })
-                                .WithDefaultEndpointBoundIPV6Address(IPAddress.None);
-                var mqttFactory = new MqttFactory();
-                MqttServer = mqttFactory.CreateMqttServer();
-                await MqttServer.StartAsync(optionsBuilder.Build());
+                                    Debug.WriteLine($"Server New connection: ClientId = {c.ClientId}, Endpoint = {c.RemoteEndPoint}, Username = {c.UserName}, CleanSession = {c.CleanSession}");
+                                };
+                await MqttServer.StartAsync();
                 if (MqttServer.IsStarted)
                 {
                     Debug.WriteLine($"MQTT Server Started at port: {port}!");
