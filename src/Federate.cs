@@ -54,8 +54,7 @@ namespace MqttNetWrapper {
     private Dictionary<string, List<string>> SubscribedAttribute;
 
     /// <summary>
-    /// Created once in the constructor. A Thread cannot be started twice, so a second JoinPlaform
-    /// after LeavePlatform throws from Start.
+    /// Made anew by each JoinPlaform, since a Thread cannot be started twice.
     /// </summary>
     private Thread WorkThread;
 
@@ -168,6 +167,7 @@ namespace MqttNetWrapper {
       ServerPort = connectionConfig.Server_port;
       RunningState = true;
 
+      WorkThread = new Thread(CreateClientAsync);
       WorkThread.IsBackground = true;
       // Returns at once. Connecting happens on the worker thread, so the Client is not ready yet
       // when this returns.

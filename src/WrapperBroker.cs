@@ -40,12 +40,13 @@ namespace MqttNetWrapper
         public Func<string, string, bool> CheckUserNameAndPassword = null;
         public void Start()
         {
-            // The thread object is created once, so after it finishes Start only logs and returns.
+            // A finished thread cannot be started again, so each start makes a new one.
             if (IsRunning || WorkThread.IsAlive)
             {
                 Debug.WriteLine("Broker has already running");
                 return;
             }
+            WorkThread = new Thread(WorkAsync);
             WorkThread.IsBackground = true;
             WorkThread.Start();
         }

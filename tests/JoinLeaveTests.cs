@@ -53,5 +53,22 @@ namespace MqttNetWrapper.Tests
             Assert.Contains($"del Vehicle {second}", deleted);
             Assert.True(Platform.Until(() => !publisher.IsConnected));
         }
+
+        [Fact]
+        public async Task LeftFederateRejoinsAndStoppedBrokerRestarts()
+        {
+            using var platform = new Platform();
+            var federate = platform.Join("fed");
+            await federate.LeavePlatform();
+            Assert.True(Platform.Until(() => !federate.IsConnected));
+
+            platform.Broker.Stop();
+            Assert.True(Platform.Until(() => !platform.Broker.IsAlive));
+            platform.Start();
+            Assert.True(platform.Broker.IsAlive);
+
+            federate.JoinPlaform(platform.Codebook, platform.Config, "fed");
+            Assert.True(Platform.Until(() => federate.IsConnected));
+        }
     }
 }
