@@ -278,9 +278,8 @@ namespace MqttNetWrapper {
         // widen the local filter list, because the "+" topic already covers every attribute.
         if (!SubscribedAttribute.ContainsKey(classTypeName)) {
 
-          // Stores the caller's list itself, so later changes by the caller to that list change
-          // the filter.
-          SubscribedAttribute.Add(classTypeName, attributeNames);
+          // Keeps a copy, so the caller's list and the filter do not change each other.
+          SubscribedAttribute.Add(classTypeName, new List<string>(attributeNames));
           string topic = new TopicBuilder(classTypeName).BuildAttributeTopic(SUBSCRIBE);
           await Client.SubscribeAsync(new MqttTopicFilterBuilder().WithTopic(topic).Build());
         }
@@ -344,6 +343,7 @@ namespace MqttNetWrapper {
         string topic = new TopicBuilder(className).BuildObjectTopic(SUBSCRIBE);
         Console.WriteLine(ClientID + " Unsubscribe from topic: " + className);
         await Client.UnsubscribeAsync(topic);
+        SubscribedObject.Remove(className);
       }
       else if (SubscribedAttribute.ContainsKey(className)) {
         foreach (string attName in attributeNames) {

@@ -49,5 +49,40 @@ namespace MqttNetWrapper.Tests
             await Assert.ThrowsAnyAsync<Exception>(() => federate.SubscribeInteraction("Siren"));
             await Assert.ThrowsAnyAsync<Exception>(() => federate.UnsubscribeClassAttribute("Ship"));
         }
+
+        [Fact]
+        public async Task AttributeSubscriptionsKeepTheirOwnList()
+        {
+            using var platform = new Platform();
+            var publisher = platform.Join("publisher");
+            var inbox = new Inbox(platform.Join("subscriber"));
+            publisher.DeclarePublishObjectAttribute("Vehicle");
+
+            var attributes = new List<string> { "Speed", "Name" };
+            await inbox.Federate.SubscribeObjectAttribute("Vehicle", attributes);
+            await inbox.Federate.UnsubscribeClassAttribute("Vehicle", attributes);
+            await publisher.UpdateObjectAttribute("Vehicle", "g", Values("Speed=1"));
+            Assert.Null(inbox.Next(500));
+
+            var speed = new List<string> { "Speed" };
+            await inbox.Federate.SubscribeObjectAttribute("Vehicle", speed);
+            await inbox.Federate.SubscribeObjectAttribute("Vehicle", "Name");
+            Assert.Equal(new List<string> { "Speed" }, speed);
+        }
+
+        [Fact]
+        public async Task UnsubscribedClassNoLongerPassesEveryAttribute()
+        {
+            using var platform = new Platform();
+            var publisher = platform.Join("publisher");
+            var inbox = new Inbox(platform.Join("subscriber"));
+            publisher.DeclarePublishObjectAttribute("Vehicle");
+
+            await inbox.Federate.SubscribeObjectAttribute("Vehicle");
+            await inbox.Federate.UnsubscribeClassAttribute("Vehicle");
+            await inbox.Federate.SubscribeObjectAttribute("Vehicle", "Speed");
+            await publisher.UpdateObjectAttribute("Vehicle", "g", Values("Speed=1", "Name=a"));
+            Assert.Equal("attr Vehicle g Speed=1", inbox.Next());
+        }
     }
 }
