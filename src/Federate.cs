@@ -438,13 +438,14 @@ namespace MqttNetWrapper {
             throw new ClassOrArgumentNotFound(className, att);
         }
       }
-      // Re-declaring a class without attributes is a no-op. Attribute declarations do not check
-      // for duplicates, so one name can be listed twice.
+      // Re-declaring a class or an attribute is a no-op.
       if (attributeNames.Count == 0 && !IsDeclaredObject(className)) {
         DeclaredObject.Add(className);
       }
       else {
         foreach (String attName in attributeNames) {
+          if (IsDeclaredAttribute(className, attName))
+            continue;
           if (DeclaredAttribute.ContainsKey(className))
             DeclaredAttribute[className].Add(attName);
           else
@@ -473,8 +474,6 @@ namespace MqttNetWrapper {
     /// <param name="className"></param>
     /// <param name="attributeNames"></param>
     private void PrivateUndeclarePublishObjectAttribute(string classTypeName, List<string> attributeNames) {
-      // Removes one occurrence per call. A duplicate left by a repeated declare keeps the
-      // attribute declared.
       if (attributeNames.Count == 0 && IsDeclaredObject(classTypeName)) {
         DeclaredObject.Remove(classTypeName);
       }

@@ -35,6 +35,17 @@ namespace MqttNetWrapper.Tests
         }
 
         [Fact]
+        public async Task AttributeDeclaredTwiceIsUndeclaredOnce()
+        {
+            using var platform = new Platform();
+            var federate = platform.Join("fed");
+            federate.DeclarePublishObjectAttribute("Vehicle", "Speed");
+            federate.DeclarePublishObjectAttribute("Vehicle", "Speed");
+            federate.UndeclarePublishObjectAttribute("Vehicle", "Speed");
+            await Assert.ThrowsAnyAsync<Exception>(() => federate.UpdateObjectAttribute("Vehicle", "g", Values("Speed=1")));
+        }
+
+        [Fact]
         public void UnknownNamesCannotBeDeclared()
         {
             using var platform = new Platform();
