@@ -7,7 +7,7 @@ namespace MqttNetWrapper.Tests
         [Fact]
         public void AdmitsOnlyTheSameCodebookAndStops()
         {
-            var platform = new Platform();
+            using var platform = new Platform();
             Assert.True(platform.Broker.IsAlive);
 
             Assert.True(platform.Join("same").IsConnected);

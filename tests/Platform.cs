@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using MqttNetWrapper;
 using Xunit;
 
 namespace MqttNetWrapper.Tests
@@ -80,6 +79,7 @@ namespace MqttNetWrapper.Tests
         {
             Broker.Stop();
             Until(() => !Broker.IsAlive);
+            Directory.Delete(Dir, true);
         }
     }
 
