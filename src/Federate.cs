@@ -124,7 +124,6 @@ namespace MqttNetWrapper {
       NotifyNewObject = (_, __) => { };
       NotifyDelObject = (_, __) => { };
       RecieveObjectAttributes = (_, __, ___) => { };
-      WorkThread = new Thread(CreateClientAsync);
     }
 
     /// <summary>
