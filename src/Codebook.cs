@@ -128,13 +128,13 @@ namespace MqttNetWrapper
             return CheckSubclass(superClassName, childClassName);
         }
 
-        // this method should be called to check whether Class <cc> is the sub-class of Class <sc>
+        // this method should be called to check whether Class <cc> is the sub-class of OR the SAME as Class <sc>
         bool CheckSubclass(string sc, string cc)
         {
             Console.WriteLine(sc + "\n" + cc);
-            // The strict length check means equal names return false, even though the comments
-            // above say "OR the SAME". For example, "A.B" against "A.B" gives false, while "A.B"
-            // against "A.B.C" gives true.
+            // For example, "A.B" against "A.B" or "A.B.C" gives true, while "A.B" against "A.BC" gives false.
+            if (sc == cc)
+                return true;
             if (sc.Length < cc.Length)        // sc must be less than cc
             {
                 if (sc == cc.Substring(0, sc.Length))
