@@ -58,7 +58,8 @@ namespace MqttNetWrapper
             RunningState = false;
         }
 
-        public bool IsAlive { get => WorkThread.IsAlive; }
+        // The work thread may end at the first await while the server still runs, so IsRunning counts too.
+        public bool IsAlive { get => IsRunning || WorkThread.IsAlive; }
         /// <summary>
         /// Async void, so exceptions are caught inside; on any failure it logs and clears
         /// IsRunning.
