@@ -693,6 +693,9 @@ namespace MqttNetWrapper {
 
         // Connect 
         MqttClientConnectResult connectResult = this.Client.ConnectAsync(options, CancellationToken.None).Result;
+        // A refused connection comes back as a result code, so it is thrown here to reach the catch below.
+        if (connectResult.ResultCode != MqttClientConnectResultCode.Success)
+          throw new Exception("Connecting with MQTT server failed: " + connectResult.ResultCode);
 
         // Gives the connected handler time to set IsConnected before the loop starts.
         Thread.Sleep(5000);
@@ -706,9 +709,10 @@ namespace MqttNetWrapper {
       }
       catch (Exception e) {
         // Any failure, including a bad port or a refused connection, only reaches Debug output.
-        // The caller sees only that IsConnected stays false.
+        // The caller sees only that IsConnected stays false, and may join again.
         Debug.WriteLine(e.Message);
         Debug.WriteLine("Connection Failed");
+        RunningState = false;
       }
       IsRunning = false;
     }
