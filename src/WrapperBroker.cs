@@ -41,7 +41,7 @@ namespace MqttNetWrapper
         public void Start()
         {
             // A finished thread cannot be started again, so each start makes a new one.
-            if (IsRunning || WorkThread.IsAlive)
+            if (IsAlive)
             {
                 Debug.WriteLine("Broker has already running");
                 return;
