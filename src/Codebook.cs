@@ -424,11 +424,10 @@ namespace MqttNetWrapper
                 hlaobject.PubSub = jobject["PubSub"].ToString();
                 if (jobject["SubClass"] != null && jobject["SubClass"].HasValues)
                 {
-                    foreach (JToken subClassTkn in ((JObject)jtoken)["SubClass"])
+                    foreach (JToken subClassTkn in jobject["SubClass"])
                     {
                         JProperty subClassProp = (JProperty)subClassTkn;
-                        HLAObject temp = ParseHLAObject(subClassProp.Value, subClassProp.Name);
-                        hlaobject.SubClass.Add(subClassProp.Name, temp);
+                        hlaobject.SubClass.Add(subClassProp.Name, ParseHLAObject(subClassProp.Value, subClassProp.Name));
                     }
                 }
                 return hlaobject;
@@ -453,11 +452,10 @@ namespace MqttNetWrapper
                 hlaInteraction.PubSub = jobject["PubSub"].ToString();
                 if (jobject["SubClass"] != null && jobject["SubClass"].HasValues)
                 {
-                    foreach (JToken subClassTkn in ((JObject)jtoken)["SubClass"])
+                    foreach (JToken subClassTkn in jobject["SubClass"])
                     {
                         JProperty subClassProp = (JProperty)subClassTkn;
-                        HLAInteraction temp = ParseHLAInteraction(subClassProp.Value, subClassProp.Name);
-                        hlaInteraction.SubClass.Add(subClassProp.Name, temp);
+                        hlaInteraction.SubClass.Add(subClassProp.Name, ParseHLAInteraction(subClassProp.Value, subClassProp.Name));
                     }
                 }
                 return hlaInteraction;
