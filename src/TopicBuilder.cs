@@ -19,7 +19,6 @@ namespace MqttNetWrapper {
     /// </summary>
     /// <param name="className"></param>
     public TopicBuilder(string className) {
-      ClassName = new List<String>();
       ClassName = className.Split('.').ToList<string>();
     }
 
@@ -30,7 +29,6 @@ namespace MqttNetWrapper {
     /// </summary>
     /// <param name="className"></param>
     public TopicBuilder(string className, string attributeName) {
-      ClassName = new List<String>();
       ClassName = className.Split('.').ToList<string>();
       AttributeName = attributeName;
     }
