@@ -568,7 +568,7 @@ namespace MqttNetWrapper {
       // No declaration or codebook check is made here. This lets LeavePlatform delete every
       // tracked object.
       objectManager.Remove(className, guid);
-      await PublishAsync(new TopicBuilder(className).BuildObjectTopic(DELETEOBJECT), guid.ToString());
+      await PublishAsync(new TopicBuilder(className).BuildObjectTopic(DELETEOBJECT), guid);
     }
     /// <summary>
     /// 
