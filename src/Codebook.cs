@@ -162,7 +162,7 @@ namespace MqttNetWrapper
             //1) Strip the 'argumentName' by "." to get the iterative path.
             //2) Search the class layer-by-layer, each time you go to one layer you will get 2 dictionaries:
             //      one for the last layer's attribute and one for the classes within the current layer
-            //      in the end-of-each-loop it will methodd the two dictionaries into 1 and pass it down to the next loop.
+            //      in the end-of-each-loop it will merge the two dictionaries into 1 and pass it down to the next loop.
 
             if (!ContainObject(classTypeName))
                 throw new Exception($"In Function LocateAllAttribute: Cannot find {classTypeName} in the codebook!");
@@ -194,7 +194,7 @@ namespace MqttNetWrapper
             //1) Strip the 'argumentName' by "." to get the iterative path.
             //2) Search the class layer-by-layer, each time you go to one layer you will get 2 dictionaries:
             //      one for the last layer's attribute and one for the classes within the current layer
-            //      in the end-of-each-loop it will methodd the two dictionaries into 1 and pass it down to the next loop.
+            //      in the end-of-each-loop it will merge the two dictionaries into 1 and pass it down to the next loop.
 
             if (!ContainInteration(interactionName))
                 throw new Exception($"In Function LocateAllAttribute: Cannot find {interactionName} in the codebook!");
